@@ -692,7 +692,7 @@ namespace RalreVik
                 Version remoteVersion = null;
                 string pathRemoteLatestVersion = null;
                 string remoteAppManifest = null;
-                foreach (var dir in Directory.GetDirectories(sRemoteAppManifest))
+                foreach (var dir in Directory.GetDirectories(remoteUri.LocalPath))
                 {
                     log.AddToLog(Logger.LogLevel.Info, string.Format("Найден каталог {0}", dir));
 
@@ -1346,7 +1346,7 @@ namespace RalreVik
                         }
                         else
                         {
-                            e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.UpdateError, "Не все файлы были загружены", appIcon);
+                            e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.UpdateError, "Не все файлы были загружены", latestVersionAppFile);
                         }
                     }
                 }
