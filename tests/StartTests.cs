@@ -6,7 +6,6 @@ namespace RalreVik.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
-    using System.Security.Cryptography;
     using System.Threading;
     using Xunit;
 
