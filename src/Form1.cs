@@ -435,6 +435,7 @@ namespace RalreVik
                         bw.ReportProgress((int)((transferred * 100) / totalSize), "");
 
                         transferred += ufi.RemoteSize;
+                        Directory.CreateDirectory(Path.GetDirectoryName(fullNewFolder + "\\" + ufi.Name));
 
                         if (ufi.LocalSize == ufi.RemoteSize && ufi.LocalDigestValue == ufi.RemoteDigestValue)
                         {
@@ -513,6 +514,7 @@ namespace RalreVik
                         {
                             log.AddToLog(Logger.LogLevel.Info, string.Format("Копирование файла {0} в {1}", file, pathDest));
 
+                            Directory.CreateDirectory(Path.GetDirectoryName(fullPathDest));
                             File.Copy(file, fullPathDest, true);
                             anyUpdated = true;
                         }

@@ -54,6 +54,9 @@ namespace RalreVik.Tests
             var build = System.Diagnostics.Process.Start("dotnet", new[] { "build", Path.Combine(Sandbox.Root, "RalreVik.csproj"), "--no-restore", "-p:Version=1.0.0.1", "-p:IntermediateOutputPath=" + box.Folder + "/obj/", "-o", v2 });
             build.WaitForExit();
             Assert.Equal(0, build.ExitCode);
+            var satellite = Path.Combine(box.Folder, "stage", "RalreVik1.0.0.1", "ru", "readme.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(satellite));
+            File.WriteAllText(satellite, "ru");
             box.PublishRalreVik(v2, "1.0.0.1");
             box.PublishDemo(Path.Combine(box.Www, "Demo", "stable"), "1.0.0.1");
 
@@ -65,6 +68,7 @@ namespace RalreVik.Tests
             Assert.Contains("Текущая версия программы обновления: 1.0.0.1", box.Log);
             Assert.Contains("Обновление программы обновления не требуется", box.Log);
             Assert.Equal(File.ReadAllBytes(Path.Combine(v2, "RalreVik.exe")), File.ReadAllBytes(Path.Combine(box.App, "RalreVik.exe")));
+            Assert.Equal("ru", File.ReadAllText(Path.Combine(box.App, "ru", "readme.txt")));
             Assert.Single(box.Server.Requests, r => r.Contains("RalreVik.exe.deploy"));
             Assert.False(Directory.Exists(Path.Combine(box.App, "RalreVik.1.0.0.1")));
             Assert.False(File.Exists(Path.Combine(box.App, "RalreVik.exe.deleteme")));

@@ -1,5 +1,5 @@
 // Stand-in for the vendor's ClickOnce publishing tool: writes a folder of files as a deployment in the two layouts that
-// RalreVik reads, with each file's size and SHA-256 digest in the application manifest:
+// RalreVik reads, with each file's size and SHA-256 digest in the application manifest (a file in a subfolder named with \):
 // web:   Name.application + Application Files\Name_a_b_c_d\Exe.manifest + each file as file.deploy
 // share: Name_a.b.c.d\ holding Name.application, Exe.manifest and the plain files
 namespace Vendor
@@ -20,14 +20,14 @@ namespace Vendor
         /// <param name="association">none, or extension, description, progid and defaultIcon of a file association</param>
         public static void Publish(string from, string to, string name, string exe, string version, params string[] association)
         {
-            var files = Directory.GetFiles(from).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            var files = Directory.GetFiles(from, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(from, f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
             var manifest = Assembly(exe, version,
                 files.Select(f => f == exe
                     ? new XElement(asmv2 + "dependency", new XElement(asmv2 + "dependentAssembly",
                         new XAttribute("dependencyType", "install"), new XAttribute("codebase", f), new XAttribute("size", new FileInfo(Path.Combine(from, f)).Length),
                         new XElement(asmv2 + "assemblyIdentity", new XAttribute("name", Path.GetFileNameWithoutExtension(f)), new XAttribute("version", version)),
                         Hash(Path.Combine(from, f))))
-                    : new XElement(asmv2 + "file", new XAttribute("name", f), new XAttribute("size", new FileInfo(Path.Combine(from, f)).Length), Hash(Path.Combine(from, f)))),
+                    : new XElement(asmv2 + "file", new XAttribute("name", f.Replace('/', '\\')), new XAttribute("size", new FileInfo(Path.Combine(from, f)).Length), Hash(Path.Combine(from, f)))),
                 association.Length == 4
                     ? new XElement(clickonce + "fileAssociation", new XAttribute("extension", association[0]), new XAttribute("description", association[1]), new XAttribute("progid", association[2]), new XAttribute("defaultIcon", association[3]))
                     : null);
@@ -40,7 +40,9 @@ namespace Vendor
                 manifest.Save(Path.Combine(folder, exe + ".manifest"));
                 foreach (var f in files)
                 {
-                    File.Copy(Path.Combine(from, f), Path.Combine(folder, folder == webFolder ? f + ".deploy" : f), true);
+                    var target = Path.Combine(folder, folder == webFolder ? f + ".deploy" : f);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(Path.Combine(from, f), target, true);
                 }
             }
             Deployment(name, exe, version, "Application Files\\" + Path.GetFileName(webFolder) + "\\" + exe + ".manifest").Save(Path.Combine(to, name + ".application"));
