@@ -945,7 +945,11 @@ namespace RalreVik
 
                         foreach (var dir in Directory.GetDirectories(exeFolder, softwarePrefix + "." + channelName + ".*"))
                         {
-                            Version dirVersion = new Version(Path.GetFileName(dir).Substring(softwarePrefix.Length + channelName.Length + 2));
+                            Version dirVersion;
+                            if (!Version.TryParse(Path.GetFileName(dir).Substring(softwarePrefix.Length + channelName.Length + 2), out dirVersion))
+                            {
+                                continue;
+                            }
 
                             if (dirVersion != latestVersion && dirVersion != remoteVersion)
                             {
@@ -1319,7 +1323,11 @@ namespace RalreVik
 
                             foreach (var dir in Directory.GetDirectories(exeFolder, softwarePrefix + "." + channelName + ".*"))
                             {
-                                Version dirVersion = new Version(Path.GetFileName(dir).Substring(softwarePrefix.Length + channelName.Length + 2));
+                                Version dirVersion;
+                                if (!Version.TryParse(Path.GetFileName(dir).Substring(softwarePrefix.Length + channelName.Length + 2), out dirVersion))
+                                {
+                                    continue;
+                                }
 
                                 if (dirVersion != latestVersion && dirVersion != remoteVersion)
                                 {

@@ -54,6 +54,7 @@ namespace RalreVik.Tests
         {
             using var box = UpdatePublished(out _);
             Directory.CreateDirectory(Path.Combine(box.App, "Demo.stable.1.0.0.0"));
+            Directory.CreateDirectory(Path.Combine(box.App, "Demo.stable.1.0.0.0.deleteme"));
             File.WriteAllText(Path.Combine(box.App, "RalreVikSettings.xml"),
                 "<RalreVikSettings><Settings name='ForceUpdate'>false</Settings><Settings name='ForceUpdate' software='Demo'>true</Settings></RalreVikSettings>");
 
@@ -104,6 +105,7 @@ namespace RalreVik.Tests
             Directory.CreateDirectory(Path.Combine(box.Folder, "empty"));
             File.WriteAllText(Path.Combine(box.App, "RalreVik_share.xml"),
                 "<RalreVik><Software prefix='Demo' name='Demo'><Channel name='share' url='file://" + share + "'/><Channel name='empty' url='file://" + box.Folder + "/empty'/></Software></RalreVik>");
+            Directory.CreateDirectory(Path.Combine(box.App, "Demo.share.1.0.0.1.deleteme"));
 
             Assert.Equal(0, box.Run(new[] { "Demo", "share" }));
 
