@@ -923,11 +923,11 @@ namespace RalreVik
 
                             RegistryKey subkey = Registry.CurrentUser.OpenSubKey("Software\\Classes\\" + sProgName, true);
                             string sCommand = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Classes\\" + sProgName + "\\shell\\open\\command", "", "") as string;
-                            if (sCommand != exeName + " \"%1\"")
+                            if (sCommand != "\"" + appIcon + "\" \"%1\"")
                             {
                                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName, "", sAssocName);
-                                Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\DefaultIcon", "", Path.Combine(exeFolder, sIconName) + ",0");
-                                Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", exeName + " \"%1\"");
+                                Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\DefaultIcon", "", Path.Combine(fullNewFolder, sIconName) + ",0");
+                                Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", "\"" + appIcon + "\" \"%1\"");
 
                                 if (subkey != null)
                                 {
@@ -1301,11 +1301,11 @@ namespace RalreVik
 
                                 RegistryKey subkey = Registry.CurrentUser.OpenSubKey("Software\\Classes\\" + sProgName, true);
                                 string sCommand = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Classes\\" + sProgName + "\\shell\\open\\command", "", "") as string;
-                                if (sCommand != appIcon + " \"%1\"")
+                                if (sCommand != "\"" + appIcon + "\" \"%1\"")
                                 {
                                     Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName, "", sAssocName);
                                     Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\DefaultIcon", "", Path.Combine(fullNewFolder, sIconName) + ",0");
-                                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", appIcon + " \"%1\"");
+                                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", "\"" + appIcon + "\" \"%1\"");
 
                                     if (subkey != null)
                                     {

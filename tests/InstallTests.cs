@@ -26,7 +26,7 @@ namespace RalreVik.Tests
             Assert.True(File.Exists(Path.Combine(installed, "Demo.application")));
             Assert.Equal(new[] { Path.Combine(box.App, "RalreVik.exe"), box.App, "Demo stable", exe }, File.ReadAllLines(Path.Combine(box.App, "ObnoNia", "Demo.lnk")));
             Assert.Equal("Demo.File", Registry(box, ".demo"));
-            Assert.Equal(exe + " \"%1\"", Registry(box, "demo.file/shell/open/command"));
+            Assert.Equal("\"" + exe + "\" \"%1\"", Registry(box, "demo.file/shell/open/command"));
 
             var requests = box.Server.Requests.Count;
             Assert.Equal(0, box.Run(new[] { "Demo", "stable" }));
@@ -114,6 +114,9 @@ namespace RalreVik.Tests
             {
                 Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(box.App, "Demo.share.1.0.0.2", Path.GetFileName(f))));
             }
+            var exe = Path.Combine(box.App, "Demo.share.1.0.0.2", "Demo.exe");
+            Assert.Equal("\"" + exe + "\" \"%1\"", Registry(box, "demo.file/shell/open/command"));
+            Assert.Equal(exe + ",0", Registry(box, "demo.file/defaulticon"));
 
             box.Start("Demo", "empty");
             Sandbox.Press("Ошибка", "Return");
