@@ -669,7 +669,7 @@ namespace RalreVik
             {
                 try
                 {
-                    var xdLatestAppManifest = XDocument.Load(Path.Combine(dir, sRemoteAppManifest));
+                    var xdLatestAppManifest = XDocument.Load(remoteUri.Scheme == "file" ? Directory.GetFiles(dir, "*.application")[0] : Path.Combine(dir, sRemoteAppManifest));
                     Version tmpVersion = Version.Parse(xdLatestAppManifest.Element(asmv1 + "assembly").Element(asmv1 + "assemblyIdentity").Attribute("version").Value);
                     if (tmpVersion > latestVersion)
                     {
@@ -978,7 +978,7 @@ namespace RalreVik
                     }
                     else
                     {
-                        e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.UpdateError, "Не все файлы были загружены", appIcon);
+                        e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.UpdateError, "Не все файлы были загружены", latestVersionAppFile);
                     }
                 }
             }

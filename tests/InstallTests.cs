@@ -96,7 +96,7 @@ namespace RalreVik.Tests
         }
 
         [Fact]
-        public void ShareChannelInstallsTheNewestVersionAndAnEmptyShareIsReported()
+        public void ShareChannelInstallsTheNewestVersionOffersItWhenAFileDoesNotMatchAndAnEmptyShareIsReported()
         {
             using var box = new Sandbox();
             var share = Path.Combine(box.Folder, "share", "Demo");
@@ -117,6 +117,11 @@ namespace RalreVik.Tests
             var exe = Path.Combine(box.App, "Demo.share.1.0.0.2", "Demo.exe");
             Assert.Equal("\"" + exe + "\" \"%1\"", Registry(box, "demo.file/shell/open/command"));
             Assert.Equal(exe + ",0", Registry(box, "demo.file/defaulticon"));
+
+            box.PublishDemo(share, "1.0.0.3");
+            File.AppendAllText(Path.Combine(share, "Demo_1.0.0.3", "about.txt"), "!");
+            Assert.Equal(0, box.Run(new[] { "Demo", "share" }, "Ошибка", "Return"));
+            Sandbox.WaitFor(() => box.Started("share", "1.0.0.2").Length == 2, "the installed Demo started");
 
             box.Start("Demo", "empty");
             Sandbox.Press("Ошибка", "Return");
