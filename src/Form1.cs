@@ -246,18 +246,18 @@ namespace RalreVik
             }
         }
 
-        private bool CompareManifest(XDocument xdMainifest, string localFolder)
+        private bool CompareManifest(XDocument xdManifest, string localFolder)
         {
-            if (xdMainifest == null)
+            if (xdManifest == null)
             {
                 return false;
             }
             var lfi = new List<UpdateFileInfo>();
-            foreach (var xe in xdMainifest.Element(asmv1 + "assembly").Descendants(asmv2 + "dependentAssembly").Where(e => e.Attribute("dependencyType").Value == "install"))
+            foreach (var xe in xdManifest.Element(asmv1 + "assembly").Descendants(asmv2 + "dependentAssembly").Where(e => e.Attribute("dependencyType").Value == "install"))
             {
                 lfi.Add(new UpdateFileInfo(xe, localFolder));
             }
-            foreach (var xe in xdMainifest.Element(asmv1 + "assembly").Descendants(asmv2 + "file"))
+            foreach (var xe in xdManifest.Element(asmv1 + "assembly").Descendants(asmv2 + "file"))
             {
                 lfi.Add(new UpdateFileInfo(xe, localFolder));
             }
