@@ -1034,7 +1034,7 @@ namespace RalreVik
 
                     if (latestVersion > new Version())
                     {
-                        bool? forceupdate = false;
+                        bool askUser = true;
 
                         var sAppAbout = "";
                         if (software.Attribute("about") != null)
@@ -1065,33 +1065,32 @@ namespace RalreVik
 
                         DialogResult userResult = DialogResult.None;
 
-                        var xe1 = xdUserSettings.Root.Elements("Settings").Where(ez => ez.Attribute("name") != null && ez.Attribute("name").Value == "ForceUpdate").Where(el => el.Attribute("software") == null).FirstOrDefault(et => et.Attribute("channel") == null);
-                        var xe2 = xdUserSettings.Root.Elements("Settings").Where(ez => ez.Attribute("name") != null && ez.Attribute("name").Value == "ForceUpdate").Where(el => el.Attribute("software") != null && el.Attribute("software").Value == softwarePrefix).FirstOrDefault(et => et.Attribute("channel") == null);
-                        var xe3 = xdUserSettings.Root.Elements("Settings").Where(ez => ez.Attribute("name") != null && ez.Attribute("name").Value == "ForceUpdate").Where(el => el.Attribute("software") != null && el.Attribute("software").Value == softwarePrefix).FirstOrDefault(et => et.Attribute("channel") != null && et.Attribute("channel").Value == channelName);
+                        var xeForceUpdate = xdUserSettings.Root.Elements("Settings").Where(ez => ez.Attribute("name") != null && ez.Attribute("name").Value == "ForceUpdate").Where(el => el.Attribute("software") == null).FirstOrDefault(et => et.Attribute("channel") == null);
+                        var xeSoftwareForceUpdate = xdUserSettings.Root.Elements("Settings").Where(ez => ez.Attribute("name") != null && ez.Attribute("name").Value == "ForceUpdate").Where(el => el.Attribute("software") != null && el.Attribute("software").Value == softwarePrefix).FirstOrDefault(et => et.Attribute("channel") == null);
+                        var xeChannelForceUpdate = xdUserSettings.Root.Elements("Settings").Where(ez => ez.Attribute("name") != null && ez.Attribute("name").Value == "ForceUpdate").Where(el => el.Attribute("software") != null && el.Attribute("software").Value == softwarePrefix).FirstOrDefault(et => et.Attribute("channel") != null && et.Attribute("channel").Value == channelName);
 
-                        forceupdate = true;
-                        if (xe3 != null)
+                        if (xeChannelForceUpdate != null)
                         {
-                            forceupdate = xe3.Value == "false";
+                            askUser = xeChannelForceUpdate.Value == "false";
                         }
-                        else if (xe2 != null)
+                        else if (xeSoftwareForceUpdate != null)
                         {
-                            forceupdate = xe2.Value == "false";
+                            askUser = xeSoftwareForceUpdate.Value == "false";
                         }
-                        else if (xe1 != null)
+                        else if (xeForceUpdate != null)
                         {
-                            forceupdate = xe1.Value == "false";
+                            askUser = xeForceUpdate.Value == "false";
                         }
                         
-                        if(forceupdate == true)
+                        if (askUser)
                         {
-                            bool SetAutoUpdate = false;
+                            bool setAutoUpdate = false;
                             this.Invoke(new Action(() =>
                             {
                                 using (WhatsNewForm dlg = new WhatsNewForm(software.Attribute("name").Value, latestVersion.ToString(), remoteVersion.ToString(), sAppAbout))
                                 {
                                     userResult = dlg.ShowDialog();
-                                    SetAutoUpdate = dlg.Auto;
+                                    setAutoUpdate = dlg.Auto;
                                 }
                             }));
                             if (userResult != DialogResult.Yes)
@@ -1102,18 +1101,18 @@ namespace RalreVik
                                 return;
                             }
 
-                            if (SetAutoUpdate == true)
+                            if (setAutoUpdate)
                             {
-                                if (xe3 == null)
+                                if (xeChannelForceUpdate == null)
                                 {
-                                    xe3 = new XElement("Settings");
-                                    xe3.SetAttributeValue("name", "ForceUpdate");
-                                    xe3.SetAttributeValue("software", softwarePrefix);
-                                    xe3.SetAttributeValue("channel", channelName);
-                                    xdUserSettings.Root.Add(xe3);
+                                    xeChannelForceUpdate = new XElement("Settings");
+                                    xeChannelForceUpdate.SetAttributeValue("name", "ForceUpdate");
+                                    xeChannelForceUpdate.SetAttributeValue("software", softwarePrefix);
+                                    xeChannelForceUpdate.SetAttributeValue("channel", channelName);
+                                    xdUserSettings.Root.Add(xeChannelForceUpdate);
                                 }
 
-                                xe3.Value = "true";
+                                xeChannelForceUpdate.Value = "true";
                                 try
                                 {
                                     xdUserSettings.Save(userSettingsFile);
