@@ -313,8 +313,6 @@ namespace RalreVik
             }));
 
             Uri remoteUri = new Uri(xdSettings.Root.Attribute("url").Value);
-            string remoteFile = remoteUri.Segments.Last();
-            string localFile = Path.Combine(exeFolder, remoteFile);
 
             Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
