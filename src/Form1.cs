@@ -730,13 +730,13 @@ namespace RalreVik
                 var newFolderName = softwarePrefix + "." + channelName + "." + remoteVersion.ToString();
                 var fullNewFolder = Path.Combine(exeFolder, newFolderName);
 
-                var appIcon = Path.Combine(fullNewFolder, xeAsbly.Element(asmv2 + "assemblyIdentity").Attribute("name").Value);
+                var appFile = Path.Combine(fullNewFolder, xeAsbly.Element(asmv2 + "assemblyIdentity").Attribute("name").Value);
 
                 if (Directory.Exists(fullNewFolder))
                 {
                     log.AddToLog(Logger.LogLevel.Info, string.Format("Обновление программы не требуется"));
 
-                    e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.CurrentVersionInstalled, null, appIcon);
+                    e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.CurrentVersionInstalled, null, appFile);
                     return;
                 }
                 var lockfile = fullNewFolder + ".lock";
@@ -864,7 +864,7 @@ namespace RalreVik
                             FileInfo fiN = new FileInfo(fullFilename);
                             if (!fiN.Exists || fiN.Length != ufi.RemoteSize || ufi.RemoteDigestValue != GetHash(fullFilename, ufi.DigestMethod))
                             {
-                                if (string.Compare(Path.GetFileName(appIcon), ufi.Name, true) != 0)
+                                if (string.Compare(Path.GetFileName(appFile), ufi.Name, true) != 0)
                                 {
                                     anyUpdated = false;
 
@@ -893,7 +893,7 @@ namespace RalreVik
                             sh.TargetPath = exeName;
                             sh.WorkingDirectory = exeFolder;
                             sh.Arguments = string.Format("{0} {1}", software.Attribute("prefix").Value, channel.Attribute("name").Value);
-                            sh.IconLocation = appIcon;
+                            sh.IconLocation = appFile;
                             sh.Save();
 
                             shortcutFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), channel.Attribute("shortcut").Value) + ".appref-ms";
@@ -921,11 +921,11 @@ namespace RalreVik
 
                             RegistryKey subkey = Registry.CurrentUser.OpenSubKey("Software\\Classes\\" + sProgName, true);
                             string sCommand = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Classes\\" + sProgName + "\\shell\\open\\command", "", "") as string;
-                            if (sCommand != "\"" + appIcon + "\" \"%1\"")
+                            if (sCommand != "\"" + appFile + "\" \"%1\"")
                             {
                                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName, "", sAssocName);
                                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\DefaultIcon", "", Path.Combine(fullNewFolder, sIconName) + ",0");
-                                Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", "\"" + appIcon + "\" \"%1\"");
+                                Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", "\"" + appFile + "\" \"%1\"");
 
                                 if (subkey != null)
                                 {
@@ -972,7 +972,7 @@ namespace RalreVik
                             }
                         }
 
-                        e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.Updated, null, appIcon);
+                        e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.Updated, null, appFile);
                     }
                     else
                     {
@@ -1020,13 +1020,13 @@ namespace RalreVik
                     var newFolderName = softwarePrefix + "." + channelName + "." + remoteVersion.ToString();
                     var fullNewFolder = Path.Combine(exeFolder, newFolderName);
 
-                    var appIcon = Path.Combine(fullNewFolder, xeAsbly.Element(asmv2 + "assemblyIdentity").Attribute("name").Value);
+                    var appFile = Path.Combine(fullNewFolder, xeAsbly.Element(asmv2 + "assemblyIdentity").Attribute("name").Value);
 
                     if (Directory.Exists(fullNewFolder))
                     {
                         log.AddToLog(Logger.LogLevel.Info, string.Format("Обновление программы не требуется"));
 
-                        e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.CurrentVersionInstalled, null, appIcon);
+                        e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.CurrentVersionInstalled, null, appFile);
                         return;
                     }
 
@@ -1270,7 +1270,7 @@ namespace RalreVik
                                 sh.TargetPath = exeName;
                                 sh.WorkingDirectory = exeFolder;
                                 sh.Arguments = string.Format("{0} {1}", software.Attribute("prefix").Value, channel.Attribute("name").Value);
-                                sh.IconLocation = appIcon;
+                                sh.IconLocation = appFile;
                                 sh.Save();
 
                                 shortcutFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), channel.Attribute("shortcut").Value) + ".appref-ms";
@@ -1298,11 +1298,11 @@ namespace RalreVik
 
                                 RegistryKey subkey = Registry.CurrentUser.OpenSubKey("Software\\Classes\\" + sProgName, true);
                                 string sCommand = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Classes\\" + sProgName + "\\shell\\open\\command", "", "") as string;
-                                if (sCommand != "\"" + appIcon + "\" \"%1\"")
+                                if (sCommand != "\"" + appFile + "\" \"%1\"")
                                 {
                                     Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName, "", sAssocName);
                                     Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\DefaultIcon", "", Path.Combine(fullNewFolder, sIconName) + ",0");
-                                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", "\"" + appIcon + "\" \"%1\"");
+                                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\" + sProgName + "\\shell\\open\\command", "", "\"" + appFile + "\" \"%1\"");
 
                                     if (subkey != null)
                                     {
@@ -1349,7 +1349,7 @@ namespace RalreVik
                                 }
                             }
 
-                            e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.Updated, null, appIcon);
+                            e.Result = new Tuple<UpdateResult, string, string>(UpdateResult.Updated, null, appFile);
                         }
                         else
                         {
